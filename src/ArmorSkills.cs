@@ -273,7 +273,7 @@ internal static class ArmorSkills
         {
             m_skill = type,
             m_icon = icon,
-            m_description = Descriptions.OwnText(type),
+            m_description = Descriptions.OwnText(type, null),
             m_increseStep = 1
         });
     }

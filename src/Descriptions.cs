@@ -103,7 +103,7 @@ internal static class Descriptions
 		P(Skills.SkillType.Fishing, Plugin.FishingBiteTime, "bite time: how long fish near your float take to bite", "-"),
 		P(Skills.SkillType.Cooking, Plugin.RestedDuration, "rested duration", "+"),
 		P(Skills.SkillType.Crafting, Plugin.CraftThrifty, "thrifty upgrades: materials back when upgrading", ""),
-		P(Levelling.Heavy, Plugin.HeavyStagger, "stagger resistance", "+"),
+		P(ArmorSkills.Heavy, Plugin.HeavyStagger, "stagger resistance", "+"),
 		P(Skills.SkillType.Polearms, Plugin.PolearmsWhirlwind, "whirlwind: spin attack stamina cost", "-"),
 		P(Skills.SkillType.Axes, Plugin.AxesStaggered,
 			"one-handed and dual axes: damage to staggered enemies", "+"),
@@ -111,8 +111,8 @@ internal static class Descriptions
 		P(Skills.SkillType.Unarmed, Plugin.UnarmedBrawler, "brawler: stamina back per unarmed hit", "+", ""),
 		P(Skills.SkillType.Run, Plugin.RunRegenDelay, "stamina regen delay", "-"),
 		P(Skills.SkillType.Farming, Plugin.HarvestChance, "bonus harvest chance", "+"),
-		P(Levelling.Ships, Plugin.SailShipDamage, "damage to the ship you steer", "-"),
-		P(Levelling.Light, Plugin.LightMoveSpeed, "movement speed", "+"),
+		P(ArmorSkills.Sailing, Plugin.SailShipDamage, "damage to the ship you steer", "-"),
+		P(ArmorSkills.Light, Plugin.LightMoveSpeed, "movement speed", "+"),
 	];
 
 	/// <summary>
@@ -213,7 +213,7 @@ internal static class Descriptions
 				Perk = true, Locked = locked
 			});
 		// A plain number, not a percent: 50 at factor 0.4 shows +20.
-		if (skill == Levelling.Medium && Plugin.MediumCarryWeight.Value > 0)
+		if (skill == ArmorSkills.Medium && Plugin.MediumCarryWeight.Value > 0)
 			list.Add(new Bonus
 			{
 				Name = "carry weight", Unit = "",
@@ -288,22 +288,22 @@ internal static class Descriptions
 				Add(Main(Plugin.Durability, "durability loss of your equipment", "-", p, skill), ref list);
 				break;
 		}
-		if (skill == Levelling.Light)
+		if (skill == ArmorSkills.Light)
 			Add(Main(Plugin.LightEitrRegen, "eitr regen", "+", p, skill), ref list);
-		if (skill == Levelling.Medium)
+		if (skill == ArmorSkills.Medium)
 		{
 			Add(Main(Plugin.MediumAttackStamina, "attack stamina cost", "-", p, skill), ref list);
 			Add(Main(Plugin.MediumRunStamina, "sprint stamina cost", "-", p, skill), ref list);
 			Add(Main(Plugin.MediumPenalty, "of your medium pieces' speed penalty removed (if any)", "",
 				p, skill), ref list);
 		}
-		if (skill == Levelling.Heavy)
+		if (skill == ArmorSkills.Heavy)
 		{
 			Add(Main(Plugin.HeavyPenalty, "of your heavy pieces' speed penalty removed", "", p, skill), ref list);
 			Add(Main(Plugin.HeavyBlockChance,
 				"chance to block a hit while no shield is up", "", p, skill), ref list);
 		}
-		if (skill == Levelling.Ships)
+		if (skill == ArmorSkills.Sailing)
 		{
 			Add(Main(Plugin.SailSpeed, "sail and paddle power", "+", p, skill), ref list);
 			Add(Main(Plugin.SailTurn, "turning", "+", p, skill), ref list);
@@ -381,14 +381,14 @@ internal static class Descriptions
 	{
 		string basic;
 		List<string> extra = null;
-		if (type == Levelling.Ships)
+		if (type == ArmorSkills.Sailing)
 			basic = "Steering a ship. Experience: " +
 				$"{Plugin.SailXpPerMeter.Value:0.###} per meter the ship " +
 				"you steer travels.";
 		else
 		{
 			// Any type that is neither medium nor light is described as heavy.
-			string kind = type == Levelling.Medium ? "medium" : type == Levelling.Light ? "light" : "heavy";
+			string kind = type == ArmorSkills.Medium ? "medium" : type == ArmorSkills.Light ? "light" : "heavy";
 			int needed = Plugin.PiecesNeeded.Value;
 			basic = $"{ArmorIntro} at least {needed} of your helmet, chest and legs are {kind} armor (capes " +
 				$"don't count). Experience: {Plugin.XpPerMeter.Value:0.###} per meter on foot, " +
@@ -396,11 +396,11 @@ internal static class Descriptions
 			if (p)
 			{
 				ArmorSkills.Worn w = ArmorSkills.GetWorn(p);
-				int n = type == Levelling.Medium ? w.Medium : type == Levelling.Light ? w.Light : w.Heavy;
+				int n = type == ArmorSkills.Medium ? w.Medium : type == ArmorSkills.Light ? w.Light : w.Heavy;
 				// One piece reads "1 heavy piece", any other count "pieces".
 				extra = [$"- wearing {n} {kind} piece{(n == 1 ? "" : "s")}: " +
 					(n >= needed ? "bonuses active" : $"inactive (needs {needed})")];
-				if (type == Levelling.Heavy && Plugin.HeavyBlockChance.Value > 0 && w.HeavyBlock > 0)
+				if (type == ArmorSkills.Heavy && Plugin.HeavyBlockChance.Value > 0 && w.HeavyBlock > 0)
 					extra.Add($"- a blocked hit loses {w.HeavyBlock:0.#} damage (your armor's buckler)");
 			}
 		}

@@ -8,6 +8,14 @@ namespace UsefulSkills;
 
 // Extra wood and ore, seeds back when planting, longer-lasting food and less durability loss.
 
+// What a hit being processed gives extra of.
+internal enum DropKind
+{
+	None,
+	Wood,
+	Ore
+}
+
 // While the local player's hit on a tree or rock is being processed, each drop from a drop
 // table may be doubled: the drop list is extended with copies of the same drops.
 

@@ -158,7 +158,7 @@ internal static class EquipmentModifiersPatch
         {
             // Scale the worn pieces' movement penalty by the Heavy armor skill so leveling it recovers
             // part of it.
-            float level = __instance.GetSkillFactor(ArmorSkills.HeavySkill);
+            float level = __instance.GetSkillFactor(ArmorSkills.Heavy);
             // HeavyPenalty is negative, so reduce is negative and subtracting it raises speed.
             // Example: -0.15 × 50 / 100 × 0.4 = -0.03, which adds 0.03.
             float reduce = worn.HeavyPenalty * Plugin.HeavyPenalty.Value / 100f * level;
@@ -167,7 +167,7 @@ internal static class EquipmentModifiersPatch
 
         if (worn.Has(ArmorClass.Medium))
         {
-            float level = __instance.GetSkillFactor(ArmorSkills.MediumSkill);
+            float level = __instance.GetSkillFactor(ArmorSkills.Medium);
             // Attack and sprint stamina costs drop with the Medium armor skill.
             mods[AttackStaminaIndex] -= Plugin.MediumAttackStamina.Value / 100f * level;
             // Subtracting lowers the cost modifier. Example: MediumRunStamina 20 at factor 0.5
@@ -186,7 +186,7 @@ internal static class EquipmentModifiersPatch
         mods[SwimStaminaIndex] -= Perks.Bonus(Plugin.SwimStamina, __instance, Skills.SkillType.Swim);
 
         if (worn.Has(ArmorClass.Light))
-            mods[MovementIndex] += Perks.Bonus(Plugin.LightMoveSpeed, __instance, ArmorSkills.LightSkill);
+            mods[MovementIndex] += Perks.Bonus(Plugin.LightMoveSpeed, __instance, ArmorSkills.Light);
     }
 }
 
@@ -200,7 +200,7 @@ internal static class LightArmorEitrPatch
         if (!ArmorSkills.GetWorn(__instance).Has(ArmorClass.Light)) return;
 
         // Added to the game's regen modifier. Example: LightEitrRegen 30 at factor 0.5 adds 0.15.
-        __result += Plugin.LightEitrRegen.Value / 100f * __instance.GetSkillFactor(ArmorSkills.LightSkill);
+        __result += Plugin.LightEitrRegen.Value / 100f * __instance.GetSkillFactor(ArmorSkills.Light);
     }
 }
 

@@ -157,7 +157,7 @@ internal static class StaggerResistPatch
         if (!ArmorSkills.GetWorn(p).Has(ArmorClass.Heavy)) return;
 
         // Example: HeavyStagger 50 at factor 0.6 raises the threshold by 30%.
-        __result *= 1f + Perks.Bonus(Plugin.HeavyStagger, p, ArmorSkills.HeavySkill);
+        __result *= 1f + Perks.Bonus(Plugin.HeavyStagger, p, ArmorSkills.Heavy);
     }
 }
 
@@ -179,7 +179,7 @@ internal static class CarryWeightPatch
         {
             _frame = Time.frameCount;
             _bonus = ArmorSkills.GetWorn(__instance).Has(ArmorClass.Medium)
-                ? Plugin.MediumCarryWeight.Value * Perks.Factor(__instance, ArmorSkills.MediumSkill) : 0f;
+                ? Plugin.MediumCarryWeight.Value * Perks.Factor(__instance, ArmorSkills.Medium) : 0f;
         }
         __result += _bonus;
     }
@@ -214,6 +214,21 @@ internal static class BiteTimePatch
         // Only the time left is scaled: a change due at timeNow + 10 moves to timeNow + 6 at a
         // factor of 0.6.
         ___m_blockChange = timeNow + (___m_blockChange - timeNow) * factor;
+    }
+}
+
+/// <summary>
+/// Remembers the local player's fishing float when the game sets it up for its owner. Once the float
+/// is gone, Unity's bool check makes it count as none.
+/// </summary>
+[HarmonyPatch(typeof(FishingFloat), nameof(FishingFloat.Setup))]
+internal static class LocalFloatPatch
+{
+    internal static FishingFloat Local;
+
+    private static void Postfix(FishingFloat __instance, Character owner)
+    {
+        if (owner && owner == Player.m_localPlayer) Local = __instance;
     }
 }
 
@@ -350,6 +365,6 @@ internal static class ShipDamagePatch
         if (!ship || ship.gameObject != __instance.gameObject) return;
 
         // Example: a bonus of 0.3 scales every damage type by 0.7.
-        hit.m_damage.Modify(1f - Perks.Bonus(Plugin.SailShipDamage, p, ArmorSkills.SailingSkill));
+        hit.m_damage.Modify(1f - Perks.Bonus(Plugin.SailShipDamage, p, ArmorSkills.Sailing));
     }
 }

@@ -9,7 +9,7 @@ namespace UsefulSkills
 {
     /// <summary>
     /// BepInEx names the config file after the Guid, and the Guid is also the Harmony id below.
-    /// Changing it strands saved settings, and UnpatchSelf would no longer match these patches.
+    /// Changing it strands saved settings, and UnpatchAll(Guid) would no longer match these patches.
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BaseUnityPlugin
@@ -532,7 +532,7 @@ namespace UsefulSkills
             // Harmony instance.
             _watcher?.Dispose();
             // Removes only the patches registered under this plugin's Guid.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
 
         /// <summary>
