@@ -159,10 +159,12 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public ConfigDescription Description { get; }
         public ConfigFile ConfigFile { get; }
+        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, string section, string key, object defaultValue, ConfigDescription description)
         {
+            DefaultValue = defaultValue;
             ConfigFile = file;
             Section = section;
             Key = key;
@@ -194,7 +196,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         public ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, description) => _value = defaultValue;
+            : base(file, section, key, defaultValue, description) => _value = defaultValue;
 
         public T Value
         {

@@ -40,6 +40,9 @@ public static class StandInWorld
     /// <summary>Starts the world and the local player as the game does, and returns the player.</summary>
     public static Player Start()
     {
+        Character.s_characters.Clear();
+        ItemDrop.s_instances.Clear();
+        MessageHud.Shown.Clear();
         const ItemDrop.ItemData.ItemType Material = ItemDrop.ItemData.ItemType.Material,
             Helmet = ItemDrop.ItemData.ItemType.Helmet, Chest = ItemDrop.ItemData.ItemType.Chest,
             Legs = ItemDrop.ItemData.ItemType.Legs, Shield = ItemDrop.ItemData.ItemType.Shield;
