@@ -140,11 +140,12 @@ public class ArmorTests : GameTest
     {
         StandInWorld.Wear(P, "HelmetIron", "ArmorIronChest");
         Level(ArmorSkills.Heavy, 10);
+        Plugin.HeavyBlockChance.Value = 0;
         P.Damage(new HitData { m_hitType = HitData.HitType.Burning, m_damage = { m_fire = 5f } });
         P.Damage(new HitData { m_damage = { m_blunt = 5f } });
         P.Damage(new HitData { m_damage = { m_blunt = 5f } });
         Assert.Equal(2f, P.GetSkills().GetSkill(ArmorSkills.Heavy).m_accumulator);
-        Time.time += 0.3f;
+        Time.time += 0.35f;
         P.Damage(new HitData { m_damage = { m_blunt = 5f } });
         Assert.Equal(4f, P.GetSkills().GetSkill(ArmorSkills.Heavy).m_accumulator);
     }
