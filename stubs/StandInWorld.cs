@@ -52,6 +52,7 @@ public static class StandInWorld
         db.m_items.AddRange(new[]
         {
             Item("ArmorMageChest", Chest, 20f, eitrRegen: 0.2f), Item("HelmetMage", Helmet, 20f, eitrRegen: 0.1f),
+            Item("ArmorEitrweaveLegs", Legs, 10f, eitrRegen: 0.1f),
             Item("ArmorBronzeChest", Chest, 8f, -0.05f), Item("ArmorIronChest", Chest, 20f, -0.05f),
             Item("HelmetIron", Helmet, 20f, -0.05f), Item("ArmorIronLegs", Legs, 20f, -0.05f),
             Item("ArmorWolfChest", Chest, 24f, -0.05f), Item("ArmorLeatherChest", Chest, 2f),
