@@ -176,11 +176,6 @@ public class InventoryGui : MonoBehaviour
 public class ZSyncAnimation { }
 public class VisEquipment { }
 
-public class Animator
-{
-    public float speed = 1f;
-}
-
 /// <summary>Drives the character's animation each physics step.</summary>
 public class CharacterAnimEvent : MonoBehaviour
 {

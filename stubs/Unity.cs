@@ -95,6 +95,11 @@ namespace UnityEngine
         public Vector3 forward = Vector3.forward;
     }
 
+    public class Animator
+    {
+        public float speed = 1f;
+    }
+
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity;
