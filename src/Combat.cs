@@ -16,6 +16,10 @@ internal static class Combat
     /// <summary>Set by the parry window patch when it found the game's window in BlockAttack.</summary>
     internal static bool ParryPatched;
 
+    /// <summary>The attack a humanoid is in, null between attacks.</summary>
+    internal static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack =
+        AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
+
     /// <summary>Whether SwingSkills ticks this weapon skill; skills it doesn't list never do.</summary>
     internal static bool SwingApplies(Skills.SkillType skill)
     {
@@ -105,16 +109,14 @@ internal static class ParryWindowPatch
 [HarmonyPatch(typeof(CharacterAnimEvent), nameof(CharacterAnimEvent.CustomFixedUpdate))]
 internal static class SwingSpeedPatch
 {
-    private static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack =
-        AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
-
     /// <summary>The attack last logged, so the debug line comes once per attack, not every step.</summary>
     private static Attack _logged;
 
     private static void Postfix(Character ___m_character, Animator ___m_animator)
     {
         Player p = Player.m_localPlayer;
-        if (!p || ___m_character != p || ___m_animator == null || CurrentAttack(p) == null) return;
+        Attack attack = p ? Combat.CurrentAttack(p) : null;
+        if (attack == null || ___m_character != p || ___m_animator == null) return;
         ItemDrop.ItemData weapon = p.GetCurrentWeapon();
         if (weapon?.m_shared == null) return;
 
@@ -125,8 +127,8 @@ internal static class SwingSpeedPatch
         if (bonus <= 0f) return;
 
         ___m_animator.speed *= 1f + bonus;
-        if (_logged == CurrentAttack(p)) return;
-        _logged = CurrentAttack(p);
+        if (_logged == attack) return;
+        _logged = attack;
         Plugin.Debugf($"Swing speed: +{bonus * 100f:0.#}% ({skill})");
     }
 }
@@ -295,9 +297,6 @@ internal static class AxesStaggeredPatch
 [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
 internal static class BrawlerPatch
 {
-    private static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack =
-        AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
-
     /// <summary>At most one refund per attack, whatever the number of targets it hits.</summary>
     private static Attack _refunded;
 
@@ -305,7 +304,7 @@ internal static class BrawlerPatch
     {
         Player p = Player.m_localPlayer;
         if (hit?.m_skill != Skills.SkillType.Unarmed || !Perks.FromLocal(hit, p)) return;
-        Attack attack = CurrentAttack(p);
+        Attack attack = Combat.CurrentAttack(p);
         if (attack == null || attack == _refunded) return;
 
         // Flat stamina points, not a percent, so the factor is applied to the value itself.
