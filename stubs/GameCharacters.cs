@@ -341,17 +341,18 @@ public class Skills : MonoBehaviour
 
     public void CheatRaiseSkill(string name, float value, bool showMessage = true)
     {
+        bool all = name.ToLowerInvariant() == "all";
         foreach (SkillType type in Enum.GetValues(typeof(SkillType)))
         {
-            if (type == SkillType.None || type == SkillType.All) continue;
-            if (name.ToLowerInvariant() != "all" && type.ToString().ToLowerInvariant() != name.ToLowerInvariant()) continue;
+            if (type == SkillType.None || type == SkillType.All || !all && type.ToString().ToLowerInvariant() != name.ToLowerInvariant())
+                continue;
             Skill skill = GetSkill(type);
             skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
             if (showMessage) m_player.Message(MessageHud.MessageType.TopLeft, "Skill increased " + type + ": " + (int)skill.m_level);
             Console.instance?.Print("Skill " + type + " = " + skill.m_level);
-            if (name.ToLowerInvariant() != "all") return;
+            if (!all) return;
         }
-        if (name.ToLowerInvariant() != "all") Console.instance?.Print("Skill not found " + name);
+        if (!all) Console.instance?.Print("Skill not found " + name);
     }
 
     public void OnDeath()
