@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -387,19 +388,25 @@ internal static class ElementalDamagePatch
 
 /// <summary>
 /// Marks the creatures a blood magic cast of the local player's summons, with the damage bonus of the
-/// level at which they came: creatures that awake while the cast spawns are its summons.
+/// level at which they came: creatures that awake in a step of the cast's spawning are its summons.
 /// </summary>
-[HarmonyPatch(typeof(SpawnAbility), nameof(SpawnAbility.Spawn))]
+[HarmonyPatch]
 internal static class SummonBonusPatch
 {
     internal static readonly ConditionalWeakTable<Character, StrongBox<float>> Summons = new();
     internal static float Spawning;
 
-    private static void Prefix(SpawnAbility __instance)
+    // Spawn is a coroutine: the creatures come in the steps of its enumerator, after Spawn has returned.
+    private static MethodBase TargetMethod() =>
+        AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(SpawnAbility), nameof(SpawnAbility.Spawn)));
+
+    private static void Prefix(object __instance)
     {
         Spawning = 0f;
         Player p = Player.m_localPlayer;
-        if (!p || __instance.m_owner != p || __instance.m_weapon?.m_shared?.m_skillType != Skills.SkillType.BloodMagic) return;
+        // The enumerator holds the cast it spawns for.
+        SpawnAbility cast = Traverse.Create(__instance).Field<SpawnAbility>("<>4__this").Value;
+        if (!p || cast.m_owner != p || cast.m_weapon?.m_shared?.m_skillType != Skills.SkillType.BloodMagic) return;
         Spawning = Plugin.BloodDamage.Value / 100f * p.GetSkillFactor(Skills.SkillType.BloodMagic);
     }
 

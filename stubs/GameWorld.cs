@@ -1,6 +1,7 @@
 // Stand-in for the game Valheim (assembly_valheim), which can't be had here: the world's trees,
 // rocks, fish, crops, ships and projectiles, the console, the language and the skills dialog.
 // Plain bodies; where the plug-in patches across a call, the call is made as the game makes it.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -211,15 +212,17 @@ public class SpawnAbility : MonoBehaviour
     {
         m_owner = owner;
         m_weapon = item;
-        Spawn();
+        StartCoroutine(Spawn());
     }
 
-    public void Spawn()
+    // A coroutine, as in the game: the creatures come in its steps, after Setup has returned.
+    public IEnumerator Spawn()
     {
         foreach (GameObject prefab in m_spawnPrefab)
         {
             if (Character.s_characters.Count(c => c.name == prefab.name && c.IsTamed()) >= m_maxSpawned) continue;
             Instantiate(prefab, m_owner.transform.position, Quaternion.identity).GetComponent<Character>().m_tamed = true;
+            yield return null;
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine, which can't be had here: plain objects and components, vectors,
 // and the clock and dice that the host sets.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -87,7 +88,14 @@ namespace UnityEngine
     }
 
     public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Behaviour
+    {
+        // The engine steps a coroutine over the next frames; this stand-in runs it to its end at once.
+        public void StartCoroutine(IEnumerator routine)
+        {
+            while (routine.MoveNext()) { }
+        }
+    }
 
     public class Transform : Component
     {
