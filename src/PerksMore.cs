@@ -108,8 +108,6 @@ internal static class ChopStaminaPatch
         yield return AccessTools.Method(typeof(Destructible), nameof(Destructible.Damage));
     }
 
-    private static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack =
-        AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
     private static readonly System.Func<Attack, float> AttackStamina =
         AccessTools.MethodDelegate<System.Func<Attack, float>>(
             AccessTools.Method(typeof(Attack), "GetAttackStamina"));
@@ -126,7 +124,7 @@ internal static class ChopStaminaPatch
         // Destructibles count only when they are trees.
         if (__instance is Destructible dest && dest.GetDestructibleType() != DestructibleType.Tree) return;
 
-        Attack attack = CurrentAttack(p);
+        Attack attack = Combat.CurrentAttack(p);
         // A swing that hits several targets shares one Attack, and that Attack is refunded only
         // once.
         if (attack == null || attack == _refunded) return;
