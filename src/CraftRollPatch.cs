@@ -4,8 +4,8 @@ using UnityEngine;
 namespace UsefulSkills;
 
 /// <summary>
-/// Thrifty crafting: while crafting at a Crafting-skill station (or without a station), records the chance
-/// to keep the crafting materials for the duration of DoCrafting.
+/// Thrifty crafting: while upgrading an item at a Crafting-skill station (or without a station), records the
+/// share of the materials to give back for the duration of DoCrafting.
 /// </summary>
 [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
 internal static class CraftRollPatch
