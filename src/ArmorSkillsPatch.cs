@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 

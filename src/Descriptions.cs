@@ -1,11 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 
 namespace UsefulSkills;
 

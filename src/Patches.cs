@@ -1,5 +1,4 @@
 using HarmonyLib;
-using System;
 using System.Globalization;
 using System.Text;
 using UnityEngine;

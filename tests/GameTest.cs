@@ -7,7 +7,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
-using UsefulSkills;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
