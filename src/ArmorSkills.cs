@@ -40,10 +40,10 @@ internal static class ArmorSkills
         type == Light || type == Medium || type == Heavy;
 
     /// <summary>
-    /// None maps to skill type 0.
+    /// None maps to skill type None.
     /// </summary>
     internal static Skills.SkillType SkillOf(ArmorClass c) =>
-        c == ArmorClass.Heavy ? Heavy : c == ArmorClass.Medium ? Medium : c == ArmorClass.Light ? Light : (Skills.SkillType)0;
+        c == ArmorClass.Heavy ? Heavy : c == ArmorClass.Medium ? Medium : c == ArmorClass.Light ? Light : Skills.SkillType.None;
 
     internal static string DisplayName(Skills.SkillType type) =>
         type == Sailing ? "Sailing" :

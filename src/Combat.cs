@@ -12,7 +12,7 @@ namespace UsefulSkills;
 internal static class Combat
 {
     /// <summary>The game's parry window: a block within this long of raising the shield is a parry.</summary>
-    private const float VanillaParryWindow = 0.25f;
+    internal const float VanillaParryWindow = 0.25f;
 
     /// <summary>Set by the parry window patch when it found the game's window in BlockAttack.</summary>
     internal static bool ParryPatched;
@@ -89,7 +89,7 @@ internal static class ParryWindowPatch
         Combat.ParryPatched = false;
         foreach (CodeInstruction ins in code)
         {
-            if (ins.opcode == OpCodes.Ldc_R4 && ins.operand is float f && Mathf.Abs(f - 0.25f) < 1e-6f)
+            if (ins.opcode == OpCodes.Ldc_R4 && ins.operand is float f && Mathf.Abs(f - Combat.VanillaParryWindow) < 1e-6f)
             {
                 Combat.ParryPatched = true;
                 // The humanoid that blocks is the method's own instance.

@@ -151,8 +151,8 @@ internal static class DeathPenaltyPatch
         {
             var skill = kv.Key;
             var before = kv.Value;
-            // A skill without m_info is read as type 0.
-            var type = (Skills.SkillType)(skill.m_info != null ? skill.m_info.m_skill : 0);
+            // A skill without m_info is read as None.
+            var type = skill.m_info != null ? skill.m_info.m_skill : Skills.SkillType.None;
             var lost = before - skill.m_level;
             // Skills that didn't drop are skipped, so checkpoints only ever stop losses.
             if (lost <= 0f) continue;
@@ -177,15 +177,15 @@ internal static class DeathPenaltyPatch
     private static bool IsNonCombat(Skills.SkillType type)
     {
         var set = Plugin.NonCombat.Value;
-        switch ((int)type)
+        switch (type)
         {
-            case 106: return (set & NonCombatSkills.Farming) != 0;
-            case 105: return (set & NonCombatSkills.Cooking) != 0;
-            case 107: return (set & NonCombatSkills.Crafting) != 0;
-            case 104: return (set & NonCombatSkills.Fishing) != 0;
-            case 13: return (set & NonCombatSkills.WoodCutting) != 0;
-            case 12: return (set & NonCombatSkills.Pickaxes) != 0;
-            case 110: return (set & NonCombatSkills.Ride) != 0;
+            case Skills.SkillType.Farming: return (set & NonCombatSkills.Farming) != 0;
+            case Skills.SkillType.Cooking: return (set & NonCombatSkills.Cooking) != 0;
+            case Skills.SkillType.Crafting: return (set & NonCombatSkills.Crafting) != 0;
+            case Skills.SkillType.Fishing: return (set & NonCombatSkills.Fishing) != 0;
+            case Skills.SkillType.WoodCutting: return (set & NonCombatSkills.WoodCutting) != 0;
+            case Skills.SkillType.Pickaxes: return (set & NonCombatSkills.Pickaxes) != 0;
+            case Skills.SkillType.Ride: return (set & NonCombatSkills.Ride) != 0;
             default: return type == ArmorSkills.Sailing && (set & NonCombatSkills.Sailing) != 0;
         }
     }

@@ -13,18 +13,18 @@ internal static class XpRatePatch
     {
         if (!___m_player || ___m_player != Player.m_localPlayer) return;
 
-        switch ((int)skillType)
+        switch (skillType)
         {
-            case 107: factor *= Plugin.CraftingXp.Value; break; // Crafting
-            case 105: factor *= Plugin.CookingXp.Value; break;  // Cooking
-            case 106: factor *= Plugin.FarmingXp.Value; break;  // Farming
-            case 108: factor *= Plugin.DodgeXp.Value; break;    // Dodge
-            case 10: factor *= Plugin.BloodXp.Value; break;     // BloodMagic
-            case 103: factor *= Plugin.SwimXp.Value; break;     // Swim
-            case 101: factor *= Plugin.SneakXp.Value; break;    // Sneak
-            case 110: factor *= Plugin.RideXp.Value; break;     // Ride
+            case Skills.SkillType.Crafting: factor *= Plugin.CraftingXp.Value; break;
+            case Skills.SkillType.Cooking: factor *= Plugin.CookingXp.Value; break;
+            case Skills.SkillType.Farming: factor *= Plugin.FarmingXp.Value; break;
+            case Skills.SkillType.Dodge: factor *= Plugin.DodgeXp.Value; break;
+            case Skills.SkillType.BloodMagic: factor *= Plugin.BloodXp.Value; break;
+            case Skills.SkillType.Swim: factor *= Plugin.SwimXp.Value; break;
+            case Skills.SkillType.Sneak: factor *= Plugin.SneakXp.Value; break;
+            case Skills.SkillType.Ride: factor *= Plugin.RideXp.Value; break;
             // These ids, and any id not listed, pass through at the vanilla rate.
-            case 102: case 104: case 109: break;
+            case Skills.SkillType.Run: case Skills.SkillType.Fishing: case (Skills.SkillType)109: break;
         }
     }
 }
