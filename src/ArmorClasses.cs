@@ -299,9 +299,9 @@ internal static class ArmorClasses
                 {
                     continue;
                 }
-                string material2 = MainMaterial(go.name);
+                string earlierMaterial = MainMaterial(go.name);
                 // Takes the first buckler of that material, not the strongest.
-                Buckler buckler = material2 == null ? null : all.Find(b => b.Material == material2);
+                Buckler buckler = earlierMaterial == null ? null : all.Find(b => b.Material == earlierMaterial);
                 if (buckler != null)
                 {
                     tier = s.m_armor;

@@ -145,7 +145,7 @@ internal static class Descriptions
 		}
 	}
 
-	// The perks a skill gives, by name only - for the trainer's buy list.
+	// The perks a skill gives, by name only - for the message when they unlock.
 	internal static string PerkNames(Skills.SkillType skill)
 	{
 		// With no player every perk counts as locked with factor 0, so only names matter here; a
